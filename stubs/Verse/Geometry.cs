@@ -146,14 +146,14 @@ namespace Verse
 
         public bool InBounds(Map map) => minX >= 0 && minZ >= 0 && maxX < map.Size.x && maxZ < map.Size.z;
 
+        /// <summary>Clips this rect to the map in place (the mod calls it for that) and returns it.</summary>
         public CellRect ClipInsideMap(Map map)
         {
-            CellRect r = this;
-            r.minX = Math.Max(r.minX, 0);
-            r.minZ = Math.Max(r.minZ, 0);
-            r.maxX = Math.Min(r.maxX, map.Size.x - 1);
-            r.maxZ = Math.Min(r.maxZ, map.Size.z - 1);
-            return r;
+            minX = Math.Max(minX, 0);
+            minZ = Math.Max(minZ, 0);
+            maxX = Math.Min(maxX, map.Size.x - 1);
+            maxZ = Math.Min(maxZ, map.Size.z - 1);
+            return this;
         }
 
         public static bool operator ==(CellRect a, CellRect b) => a.minX == b.minX && a.maxX == b.maxX && a.minZ == b.minZ && a.maxZ == b.maxZ;
