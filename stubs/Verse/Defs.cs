@@ -85,12 +85,15 @@ namespace Verse
         public List<VerbProperties> verbs;
         public List<CompProperties> comps = new List<CompProperties>();
         public RaceProperties race;
+        /// <summary>A building that fills its cell; conduits are not, so they lie under one.</summary>
+        public bool isEdifice = true;
 
         public List<VerbProperties> Verbs => verbs;
         public bool MadeFromStuff => stuffCategories != null && stuffCategories.Count > 0;
         public bool IsWeapon => category == ThingCategory.Item && verbs != null && verbs.Count > 0;
         public bool IsMeleeWeapon => IsWeapon && verbs.TrueForAll(v => v.IsMeleeAttack);
         public bool IsRangedWeapon => IsWeapon && !IsMeleeWeapon;
+        public bool IsEdifice => category == ThingCategory.Building && isEdifice;
         public bool CanHaveFaction => category == ThingCategory.Building || category == ThingCategory.Pawn;
     }
 

@@ -120,7 +120,8 @@ namespace Verse
 
         /// <summary>
         /// Puts the thing on every cell it covers. Wiping vanishes the things already there that
-        /// cannot share a cell with it: any non-pawn thing, when the new thing is not a pawn.
+        /// cannot share a cell with it: an edifice displaces edifices, items and plants; any other
+        /// non-pawn thing displaces only things of its own def.
         /// </summary>
         public static Thing Spawn(Thing thing, IntVec3 cell, Map map, Rot4 rot, WipeMode wipeMode, bool respawningAfterLoad, bool forbidLeavingDead)
         {
@@ -135,7 +136,9 @@ namespace Verse
             {
                 foreach (IntVec3 c in map.OccupiedCells(thing))
                 {
-                    foreach (Thing old in c.GetThingList(map).Where(t => !(t is Pawn)).ToList())
+                    foreach (Thing old in c.GetThingList(map).Where(t => !(t is Pawn) && (thing.def.IsEdifice
+                        ? t.def.IsEdifice || t.def.category == ThingCategory.Item || t.def.category == ThingCategory.Plant
+                        : t.def == thing.def)).ToList())
                     {
                         old.Destroy(DestroyMode.Vanish);
                     }
@@ -192,7 +195,7 @@ namespace Verse
         /// <summary>The building standing on the cell, if any.</summary>
         public static Building GetEdifice(this IntVec3 c, Map map)
         {
-            return c.GetThingList(map).OfType<Building>().FirstOrDefault();
+            return c.GetThingList(map).OfType<Building>().FirstOrDefault(b => b.def.IsEdifice);
         }
 
         public static Pawn GetFirstPawn(this IntVec3 c, Map map)
