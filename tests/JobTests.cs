@@ -115,11 +115,9 @@ public class JobTests
         Assert.Empty(LogSince(logStart));
     }
 
-    [Fact]
-    public void SavedCountAndProcessedFlagSurviveReload()
+    /// <summary>Saves the map's component and loads it into a new map that takes its place, as a reload does.</summary>
+    private static Map Reload(Map saved)
     {
-        Faction faction = Host.NewFaction(TechLevel.Industrial);
-        Map saved = Host.TickedMap(new Settlement { Faction = faction }, 300);
         Scribe.mode = LoadSaveMode.Saving;
         saved.GetComponent<LES_MapComponent>().ExposeData();
         Map loaded = new Map(saved.Size, saved.Parent, DefDatabase<TerrainDef>.GetNamed("Soil"));
@@ -128,21 +126,20 @@ public class JobTests
         loaded.GetComponent<LES_MapComponent>().ExposeData();
         Scribe.mode = LoadSaveMode.Inactive;
         Find.Maps[0] = loaded;
+        return loaded;
+    }
+
+    [Fact]
+    public void SavedCountAndProcessedFlagSurviveReload()
+    {
+        Map loaded = Reload(Host.TickedMap(new Settlement { Faction = Host.NewFaction(TechLevel.Industrial) }, 300));
 
         Host.Tick(299);
         Assert.Empty(loaded.listerThings.AllThings);
         Host.Tick(1);
         Assert.NotEmpty(loaded.listerThings.AllThings);
 
-        Scribe.mode = LoadSaveMode.Saving;
-        loaded.GetComponent<LES_MapComponent>().ExposeData();
-        Map reloaded = new Map(saved.Size, saved.Parent, DefDatabase<TerrainDef>.GetNamed("Soil"));
-        reloaded.ConstructComponents();
-        Scribe.mode = LoadSaveMode.LoadingVars;
-        reloaded.GetComponent<LES_MapComponent>().ExposeData();
-        Scribe.mode = LoadSaveMode.Inactive;
-        Find.Maps[0] = reloaded;
-
+        Map reloaded = Reload(loaded);
         Host.Tick(600);
         Assert.Empty(reloaded.listerThings.AllThings);
     }
