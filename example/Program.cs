@@ -55,7 +55,7 @@ public static class Program
             Find.TickManager.DoSingleTick();
         }
 
-        Console.WriteLine("Things by def:");
+        Console.WriteLine("Things by def: " + map.listerThings.AllThings.Count(t => !(t is Pawn)) + " in all");
         foreach (var group in map.listerThings.AllThings.Where(t => !(t is Pawn)).GroupBy(t => t.def.defName).OrderByDescending(g => g.Count()))
         {
             Console.WriteLine("  " + group.Key + " " + group.Count());
@@ -67,7 +67,7 @@ public static class Program
             Console.WriteLine("  " + group.Key + " " + group.Count());
         }
 
-        Console.WriteLine("Pawns:");
+        Console.WriteLine("Pawns: " + map.mapPawns.AllPawnsSpawned.Count + " in all");
         var pawns = map.mapPawns.AllPawnsSpawned;
         foreach (var group in pawns.GroupBy(p => (p.Faction?.Name ?? "captives, no faction") + (LES_PawnUtility.IsCivilian(p) ? ", LES_Civilian" : "")))
         {
