@@ -2,9 +2,7 @@
 // mod's [StaticConstructorOnStartup] classes, make factions and a settlement map, tick it) and
 // prints what the mod made of the map.
 using System;
-using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using LivingEnemySettlements;
 using RimWorld;
 using RimWorld.Planet;
@@ -29,18 +27,7 @@ public static class Program
             return 1;
         }
 
-        string root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "About", "About.xml")))
-        {
-            root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-        }
-
-        DirectXmlLoader.LoadDefsFrom(Path.Combine(root, "stubs", "Data"));
-        DirectXmlLoader.LoadDefsFrom(Path.Combine(root, "Defs"));
-        foreach (Type type in typeof(LES_Startup).Assembly.GetTypes().Where(t => t.IsDefined(typeof(StaticConstructorOnStartup), false)))
-        {
-            RuntimeHelpers.RunClassConstructor(type.TypeHandle);
-        }
+        ModLoader.LoadMod(typeof(LES_Startup).Assembly);
 
         Faction.OfPlayer = new Faction { def = new FactionDef { defName = "PlayerColony", isPlayer = true, techLevel = TechLevel.Industrial }, Name = "Player colony" };
         Faction other = new Faction { def = new FactionDef { defName = "Other", techLevel = techLevels[techIndex] }, Name = args[0] + " faction" };
@@ -55,8 +42,9 @@ public static class Program
             Find.TickManager.DoSingleTick();
         }
 
-        Console.WriteLine("Things by def: " + map.listerThings.AllThings.Count(t => !(t is Pawn)) + " in all");
-        foreach (var group in map.listerThings.AllThings.Where(t => !(t is Pawn)).GroupBy(t => t.def.defName).OrderByDescending(g => g.Count()))
+        var things = map.listerThings.AllThings.Where(t => !(t is Pawn)).ToList();
+        Console.WriteLine("Things by def: " + things.Count + " in all");
+        foreach (var group in things.GroupBy(t => t.def.defName).OrderByDescending(g => g.Count()))
         {
             Console.WriteLine("  " + group.Key + " " + group.Count());
         }

@@ -1,7 +1,3 @@
-using System;
-using System.IO;
-using System.Linq;
-using System.Runtime.CompilerServices;
 using LivingEnemySettlements;
 using RimWorld;
 using RimWorld.Planet;
@@ -16,15 +12,7 @@ public static class Host
 {
     static Host()
     {
-        string root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "About", "About.xml")))
-        {
-            root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-        }
-
-        DirectXmlLoader.LoadDefsFrom(Path.Combine(root, "stubs", "Data"));
-        DirectXmlLoader.LoadDefsFrom(Path.Combine(root, "Defs"));
-        RuntimeHelpers.RunClassConstructor(typeof(LES_Startup).TypeHandle);
+        ModLoader.LoadMod(typeof(LES_Startup).Assembly);
         Faction.OfPlayer = new Faction { def = new FactionDef { isPlayer = true, techLevel = TechLevel.Industrial }, Name = "Player" };
     }
 

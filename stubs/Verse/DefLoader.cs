@@ -1,7 +1,8 @@
 // Stand-in for the host game: reads the XML def files of a folder into DefDatabase, as the host
 // does for its own data and for each mod's Defs/ folder. Each element under <Defs> is a def whose
 // name is its type; child elements fill fields of the same name, <li> items fill lists, and a
-// def named in a def-typed field is looked up once all files are read.
+// def named in a def-typed field is looked up once all files are read. ModLoader does the host's
+// start for a mod: its defs, then its [StaticConstructorOnStartup] classes.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,10 +10,35 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 
 namespace Verse
 {
+    public static class ModLoader
+    {
+        /// <summary>
+        /// Loads the stand-in's host defs (stubs/Data) and the Defs/ of the mod folder (the one
+        /// above the running program holding About/About.xml), then runs the static constructors
+        /// of the mod's classes marked [StaticConstructorOnStartup].
+        /// </summary>
+        public static void LoadMod(Assembly mod)
+        {
+            string root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "About", "About.xml")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            }
+
+            DirectXmlLoader.LoadDefsFrom(Path.Combine(root, "stubs", "Data"));
+            DirectXmlLoader.LoadDefsFrom(Path.Combine(root, "Defs"));
+            foreach (Type type in mod.GetTypes().Where(t => t.IsDefined(typeof(StaticConstructorOnStartup), false)))
+            {
+                RuntimeHelpers.RunClassConstructor(type.TypeHandle);
+            }
+        }
+    }
+
     public static class DirectXmlLoader
     {
         private static readonly List<Action> crossRefs = new List<Action>();
