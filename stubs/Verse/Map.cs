@@ -110,61 +110,56 @@ namespace Verse
         public readonly List<Pawn> AllPawnsSpawned = new List<Pawn>();
     }
 
-    public class TerrainGrid
+    /// <summary>One value per map cell.</summary>
+    public abstract class CellGrid<T>
     {
         private readonly Map map;
-        private readonly TerrainDef[] grid;
+        private readonly T[] grid;
 
-        public TerrainGrid(Map map, TerrainDef baseTerrain)
+        protected CellGrid(Map map, T initial)
         {
             this.map = map;
-            grid = Enumerable.Repeat(baseTerrain, map.Size.x * map.Size.z).ToArray();
+            grid = Enumerable.Repeat(initial, map.Size.x * map.Size.z).ToArray();
         }
 
-        public TerrainDef TerrainAt(IntVec3 c) => grid[map.CellIndex(c)];
-
-        public void SetTerrain(IntVec3 c, TerrainDef def)
+        protected T this[IntVec3 c]
         {
-            grid[map.CellIndex(c)] = def;
+            get => grid[map.CellIndex(c)];
+            set => grid[map.CellIndex(c)] = value;
         }
     }
 
-    public class RoofGrid
+    public class TerrainGrid : CellGrid<TerrainDef>
     {
-        private readonly Map map;
-        private readonly RoofDef[] grid;
-
-        public RoofGrid(Map map)
+        public TerrainGrid(Map map, TerrainDef baseTerrain) : base(map, baseTerrain)
         {
-            this.map = map;
-            grid = new RoofDef[map.Size.x * map.Size.z];
         }
 
-        public RoofDef RoofAt(IntVec3 c) => grid[map.CellIndex(c)];
+        public TerrainDef TerrainAt(IntVec3 c) => this[c];
 
-        public void SetRoof(IntVec3 c, RoofDef def)
-        {
-            grid[map.CellIndex(c)] = def;
-        }
+        public void SetTerrain(IntVec3 c, TerrainDef def) => this[c] = def;
     }
 
-    public class FogGrid
+    public class RoofGrid : CellGrid<RoofDef>
     {
-        private readonly Map map;
-        private readonly bool[] fogged;
-
-        public FogGrid(Map map)
+        public RoofGrid(Map map) : base(map, null)
         {
-            this.map = map;
-            fogged = new bool[map.Size.x * map.Size.z];
         }
 
-        public bool IsFogged(IntVec3 c) => fogged[map.CellIndex(c)];
+        public RoofDef RoofAt(IntVec3 c) => this[c];
 
-        public void SetFogged(IntVec3 c, bool value)
+        public void SetRoof(IntVec3 c, RoofDef def) => this[c] = def;
+    }
+
+    public class FogGrid : CellGrid<bool>
+    {
+        public FogGrid(Map map) : base(map, false)
         {
-            fogged[map.CellIndex(c)] = value;
         }
+
+        public bool IsFogged(IntVec3 c) => this[c];
+
+        public void SetFogged(IntVec3 c, bool value) => this[c] = value;
     }
 
     public abstract class MapComponent

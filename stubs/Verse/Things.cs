@@ -192,7 +192,7 @@ namespace Verse
 
         public static bool Fogged(this IntVec3 c, Map map) => map.fogGrid.IsFogged(c);
 
-        /// <summary>The building standing on the cell, if any.</summary>
+        /// <summary>The edifice on the cell, if any: a building that fills it, not a conduit under one.</summary>
         public static Building GetEdifice(this IntVec3 c, Map map)
         {
             return c.GetThingList(map).OfType<Building>().FirstOrDefault(b => b.def.IsEdifice);
