@@ -36,6 +36,9 @@ public class JobTests
         Assert.Contains("Wall", defs);
         Assert.Contains(defense, defs);
         Assert.DoesNotContain(otherTechDefense, defs);
+        List<Pawn> vehicles = map.mapPawns.AllPawnsSpawned.Where(p => p.kindDef.defName.StartsWith("VVERaid_")).ToList();
+        Assert.Equal(tech == TechLevel.Industrial, vehicles.Count > 0);
+        Assert.All(vehicles, p => Assert.Equal(faction, p.Faction));
     }
 
     [Fact]
@@ -45,7 +48,7 @@ public class JobTests
         Map map = Host.TickedMap(new Settlement { Faction = faction });
         List<Pawn> pawns = map.mapPawns.AllPawnsSpawned;
 
-        List<Pawn> defenders = pawns.Where(p => p.Faction == faction && !LES_PawnUtility.IsCivilian(p)).ToList();
+        List<Pawn> defenders = pawns.Where(p => p.Faction == faction && p.RaceProps.Humanlike && !LES_PawnUtility.IsCivilian(p)).ToList();
         Assert.InRange(defenders.Count, 40, 55);
         Assert.All(defenders, p => Assert.True(p.equipment.Primary.def.IsRangedWeapon));
         Lord lord = Assert.Single(map.lordManager.lords);
