@@ -9,6 +9,9 @@ using Xunit;
 
 public class JobTests
 {
+    /// <summary>Armed defenders are the faction's humanlike pawns that are not civilians; vehicle defenders are not humanlike.</summary>
+    private static bool IsDefender(Pawn p, Faction faction) => p.Faction == faction && p.RaceProps.Humanlike && !LES_PawnUtility.IsCivilian(p);
+
     private static List<string> LogSince(int start) => Log.Lines.Skip(start).Select(l => l.Value).ToList();
 
     [Theory]
@@ -48,7 +51,7 @@ public class JobTests
         Map map = Host.TickedMap(new Settlement { Faction = faction });
         List<Pawn> pawns = map.mapPawns.AllPawnsSpawned;
 
-        List<Pawn> defenders = pawns.Where(p => p.Faction == faction && p.RaceProps.Humanlike && !LES_PawnUtility.IsCivilian(p)).ToList();
+        List<Pawn> defenders = pawns.Where(p => IsDefender(p, faction)).ToList();
         Assert.InRange(defenders.Count, 40, 55);
         Assert.All(defenders, p => Assert.True(p.equipment.Primary.def.IsRangedWeapon));
         Lord lord = Assert.Single(map.lordManager.lords);
@@ -74,7 +77,7 @@ public class JobTests
         List<Pawn> pawns = map.mapPawns.AllPawnsSpawned;
         Pawn civilian = pawns.First(p => p.Faction == faction && LES_PawnUtility.IsCivilian(p));
         Pawn captive = pawns.First(p => p.Faction == null);
-        Pawn defender = pawns.First(p => p.Faction == faction && !LES_PawnUtility.IsCivilian(p));
+        Pawn defender = pawns.First(p => IsDefender(p, faction));
         civilian.jobs.curJob = null;
         captive.jobs.curJob = null;
 
@@ -93,7 +96,7 @@ public class JobTests
         Faction faction = Host.NewFaction(TechLevel.Spacer);
         List<Pawn> pawns = Host.TickedMap(new Settlement { Faction = faction }).mapPawns.AllPawnsSpawned;
         Pawn civilian = pawns.First(p => p.Faction == faction && LES_PawnUtility.IsCivilian(p));
-        Pawn defender = pawns.First(p => p.Faction == faction && !LES_PawnUtility.IsCivilian(p));
+        Pawn defender = pawns.First(p => IsDefender(p, faction));
 
         Assert.False(new Verb { CasterPawn = civilian }.TryStartCastOn(defender));
         Assert.False(new Verb { CasterPawn = civilian }.TryStartCastOn(defender, true));
