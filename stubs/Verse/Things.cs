@@ -102,12 +102,18 @@ namespace Verse
 
     public static class GenAdj
     {
-        /// <summary>The cells a thing of the given size covers at a cell, turned by the rotation.</summary>
+        /// <summary>
+        /// The cells a thing of the given size covers at a cell, turned by the rotation: facing
+        /// north an even side reaches one cell further north or east, and turning it about the
+        /// cell sends that cell east and south, south and west, or west and north.
+        /// </summary>
         public static CellRect OccupiedRect(IntVec3 center, Rot4 rot, IntVec2 size)
         {
             int width = rot.IsHorizontal ? size.z : size.x;
             int height = rot.IsHorizontal ? size.x : size.z;
-            return new CellRect(center.x - (width - 1) / 2, center.z - (height - 1) / 2, width, height);
+            int left = rot == Rot4.South || rot == Rot4.West ? width / 2 : (width - 1) / 2;
+            int below = rot == Rot4.South || rot == Rot4.East ? height / 2 : (height - 1) / 2;
+            return new CellRect(center.x - left, center.z - below, width, height);
         }
     }
 
