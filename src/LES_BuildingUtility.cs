@@ -495,7 +495,7 @@ namespace LivingEnemySettlements
 
         /// <summary>
         /// Low tech gets a torch lamp with no power; any other level gets a standing lamp plus a
-        /// conduit attempt on the same cell. PlaceThing clears plants, items and chunks but keeps
+        /// conduit under it on the same cell. PlaceThing clears plants, items and chunks but keeps
         /// other buildings, and it fails silently if the cell is blocked.
         /// </summary>
         public static void PlaceLight(Map map,Faction faction,IntVec3 cell,TechLevel tech,Rot4 rot)
@@ -507,8 +507,8 @@ namespace LivingEnemySettlements
             else
             {
                 PlaceThing("StandingLamp",map,faction,cell.x,cell.z,null,rot);
-                // PlacePowerConduit spawns only if the cell holds no edifice when it runs.
-                PlacePowerConduit(map,faction,cell);
+                // Forced, because the lamp is already the cell's edifice.
+                PlacePowerConduitForced(map,faction,cell);
             }
         }
         /// <summary>
@@ -1384,7 +1384,7 @@ namespace LivingEnemySettlements
         }
         /// <summary>
         /// Spawns a cooler in steel where available, replacing any building in its footprint, then
-        /// tries a conduit on the anchor cell.
+        /// lays a conduit under the anchor cell.
         /// </summary>
         public static void PlaceCooler(Map map,Faction faction,IntVec3 cell,Rot4 rot)
         {
@@ -1394,7 +1394,7 @@ namespace LivingEnemySettlements
                 return;
 
             SpawnBuilding(def,map,faction,cell,GetSteelStuff(),rot,true);
-            PlacePowerConduit(map,faction,cell);
+            PlacePowerConduitForced(map,faction,cell);
         }
         /// <summary>
         /// Uses Sandbags if that def exists, else Barricade; with neither, SpawnBuilding gets null
@@ -1443,8 +1443,8 @@ namespace LivingEnemySettlements
         }
 
         /// <summary>
-        /// Spawns defName with default stuff, replacing any building in the footprint, then tries a
-        /// conduit on the anchor cell; unknown defs do nothing.
+        /// Spawns defName with default stuff, replacing any building in the footprint, then lays a
+        /// conduit under the anchor cell; unknown defs do nothing.
         /// </summary>
         public static void PlaceTurret(Map map,Faction faction,IntVec3 cell,string defName,Rot4 rot)
         {
@@ -1454,7 +1454,7 @@ namespace LivingEnemySettlements
                 return;
 
             SpawnBuilding(def,map,faction,cell,null,rot,true);
-            PlacePowerConduit(map,faction,cell);
+            PlacePowerConduitForced(map,faction,cell);
         }
 
         /// <summary>
@@ -1493,7 +1493,7 @@ namespace LivingEnemySettlements
 
         /// <summary>
         /// Tries only the given cell, in four rotations, without destroying buildings. A conduit
-        /// attempt follows only a successful spawn, and a warning is logged if every rotation
+        /// goes under the anchor cell only after a successful spawn, and a warning is logged if every rotation
         /// fails.
         /// </summary>
         public static bool PlaceAutocannonTurretStrict(Map map,Faction faction,IntVec3 cell)
@@ -1515,7 +1515,7 @@ namespace LivingEnemySettlements
             {
                 if(SpawnBuilding(def,map,faction,cell,null,rot,false))
                 {
-                    PlacePowerConduit(map,faction,cell);
+                    PlacePowerConduitForced(map,faction,cell);
                     return true;
                 }
             }

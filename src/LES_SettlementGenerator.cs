@@ -2131,7 +2131,7 @@ namespace LivingEnemySettlements
             if (!LES_GenUtility.IsLowTech(tech))
             {
                 // The telescope goes two rows below minZ, just left of the center column, outside
-                // the hall. So it is checked against map bounds first and given a conduit cell.
+                // the hall. So it is checked against map bounds first and given a conduit under it.
                 IntVec3 telescopeCell =
                     new IntVec3(
                         rect.CenterCell.x - 2,
@@ -2151,7 +2151,7 @@ namespace LivingEnemySettlements
                         Rot4.South
                     );
 
-                    LES_BuildingUtility.PlacePowerConduit(
+                    LES_BuildingUtility.PlacePowerConduitForced(
                         map,
                         faction,
                         telescopeCell

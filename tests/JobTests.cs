@@ -15,12 +15,14 @@ public class JobTests
     private static List<string> LogSince(int start) => Log.Lines.Skip(start).Select(l => l.Value).ToList();
 
     [Theory]
-    [InlineData(TechLevel.Neolithic, "TrapSpike", "Turret_MiniTurret")]
-    [InlineData(TechLevel.Industrial, "Turret_MiniTurret", "TrapSpike")]
-    public void HostileSettlementGetsModulesPathsAndPerimeterOfItsTech(TechLevel tech, string defense, string otherTechDefense)
+    [InlineData(TechLevel.Neolithic, "TrapSpike", "Turret_MiniTurret", 7)]
+    [InlineData(TechLevel.Industrial, "Turret_MiniTurret", "TrapSpike", 7)]
+    [InlineData(TechLevel.Industrial, "Turret_Autocannon", "TrapSpike", 8)]
+    public void HostileSettlementGetsModulesPathsAndPerimeterOfItsTech(TechLevel tech, string defense, string otherTechDefense, int seed)
     {
-        // Late fields may be laid over a path; this seed leaves the paths at the center uncovered.
-        Rand.Seed = 7;
+        // Late fields may be laid over a path; these seeds leave the paths at the center uncovered.
+        // Seed 8 rolls the super fortress, whose turrets lie outside the conduit-filled nests.
+        Rand.Seed = seed;
         Faction faction = Host.NewFaction(tech);
         int logStart = Log.Lines.Count;
         Map map = Host.TickedMap(new Settlement { Faction = faction }, 599);
@@ -39,6 +41,9 @@ public class JobTests
         Assert.Contains("Wall", defs);
         Assert.Contains(defense, defs);
         Assert.DoesNotContain(otherTechDefense, defs);
+        string[] powered = { "StandingLamp", "Cooler", "Telescope", "Turret_MiniTurret", "Turret_Autocannon" };
+        Assert.All(map.listerThings.AllThings.Where(t => powered.Contains(t.def.defName)),
+            t => Assert.Contains(t.Position.GetThingList(map), c => c.def.defName == "PowerConduitHidden"));
         List<Pawn> vehicles = map.mapPawns.AllPawnsSpawned.Where(p => p.kindDef.defName.StartsWith("VVERaid_")).ToList();
         Assert.Equal(tech == TechLevel.Industrial, vehicles.Count > 0);
         Assert.All(vehicles, p => Assert.Equal(faction, p.Faction));
