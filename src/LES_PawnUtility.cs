@@ -587,7 +587,8 @@ namespace LivingEnemySettlements
                 null,
                 null,
                 0f,
-                DevelopmentalStage.Adult);
+                // A fixed child age needs the Child stage allowed beside Adult.
+                DevelopmentalStage.Child | DevelopmentalStage.Adult);
 
             return PawnGenerator.GeneratePawn(request);
         }
@@ -667,7 +668,8 @@ namespace LivingEnemySettlements
                 null,
                 null,
                 0f,
-                DevelopmentalStage.Adult);
+                // A fixed child age needs the Child stage allowed beside Adult.
+                DevelopmentalStage.Child | DevelopmentalStage.Adult);
 
             return PawnGenerator.GeneratePawn(request);
         }

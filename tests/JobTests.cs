@@ -49,11 +49,17 @@ public class JobTests
         Assert.All(vehicles, p => Assert.Equal(faction, p.Faction));
     }
 
-    [Fact]
-    public void ProcessedSettlementGetsArmedDefendersUnderLordCiviliansAndCaptives()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void ProcessedSettlementGetsArmedDefendersUnderLordCiviliansAndCaptives(bool biotech)
     {
+        // This seed gives a child captive when Biotech is active.
+        Rand.Seed = 1;
+        ModsConfig.BiotechActive = biotech;
         Faction faction = Host.NewFaction(TechLevel.Industrial);
         Map map = Host.TickedMap(new Settlement { Faction = faction });
+        ModsConfig.BiotechActive = false;
         List<Pawn> pawns = map.mapPawns.AllPawnsSpawned;
 
         List<Pawn> defenders = pawns.Where(p => IsDefender(p, faction)).ToList();
@@ -67,11 +73,13 @@ public class JobTests
         Assert.InRange(civilians.Count, 15, 25);
         Assert.All(civilians, p => Assert.Null(p.equipment.Primary));
         Assert.All(civilians, p => Assert.Equal(JobDefOf.Wait, p.CurJob.def));
+        Assert.Equal(biotech, civilians.Any(p => p.ageBiologicalYears < 18));
 
         List<Pawn> captives = pawns.Where(p => p.Faction == null).ToList();
         Assert.InRange(captives.Count, 1, 20);
         Assert.All(captives, p => Assert.True(LES_PawnUtility.IsCivilian(p)));
         Assert.All(captives, p => Assert.Single(p.apparel.WornApparel));
+        Assert.Equal(biotech, captives.Any(p => p.ageBiologicalYears < 18));
     }
 
     [Fact]

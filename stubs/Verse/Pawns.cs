@@ -140,7 +140,7 @@ namespace Verse
         public Job CurJob => jobs?.curJob;
     }
 
-    /// <summary>What to generate. Only the kind, faction, tile, fixed ages and fixed gender are read.</summary>
+    /// <summary>What to generate. Only the kind, faction, tile, fixed ages, fixed gender and allowed stages are read.</summary>
     public struct PawnGenerationRequest
     {
         public PawnKindDef KindDef;
@@ -148,6 +148,7 @@ namespace Verse
         public int Tile;
         public float? FixedBiologicalAge;
         public Gender? FixedGender;
+        public DevelopmentalStage AllowedDevelopmentalStages;
 
         public PawnGenerationRequest(PawnKindDef kind, Faction faction = null, PawnGenerationContext context = PawnGenerationContext.NonPlayer, int tile = -1,
             bool b4 = false, bool b5 = false, bool b6 = false, bool b7 = true, bool b8 = false, float f9 = 1f,
@@ -164,13 +165,20 @@ namespace Verse
             Tile = tile;
             FixedBiologicalAge = fixedBiologicalAge;
             FixedGender = fixedGender;
+            AllowedDevelopmentalStages = developmentalStages;
         }
     }
 
     public static class PawnGenerator
     {
+        /// <summary>Refuses a fixed age whose stage is not allowed; ages under 18 count as Child, as the mod's callers count them.</summary>
         public static Pawn GeneratePawn(PawnGenerationRequest request)
         {
+            if (request.FixedBiologicalAge is float age && (request.AllowedDevelopmentalStages & (age < 18 ? DevelopmentalStage.Child : DevelopmentalStage.Adult)) == 0)
+            {
+                throw new System.ArgumentException("Fixed age " + age + " is outside the allowed developmental stages " + request.AllowedDevelopmentalStages);
+            }
+
             ThingDef race = request.KindDef.race;
             Pawn pawn = (Pawn)ThingMaker.MakeThing(race);
             pawn.kindDef = request.KindDef;
