@@ -1299,13 +1299,12 @@ namespace LivingEnemySettlements
                 true
             );
 
-            // Each side cell has two stacked L cells. Grouping by x and z/2 merges cells whose z
-            // values share the same integer half and keeps the first one seen. For example, z 40
-            // and 41 both give 20 and merge into one bed, while z 41 and 42 give 20 and 21 and
-            // stay separate.
+            // Each side cell has two stacked L cells, in template rows 4 and 5, 7 and 8, 10 and
+            // 11, 13 and 14. Grouping by x and row / 3 merges each pair into one bed, whatever the
+            // parity of z, and keeps the first one seen, the upper cell.
             List<IntVec3> uniqueBedStarts =
             bedCells
-                .GroupBy(c => new { c.x, group = c.z / 2 })
+                .GroupBy(c => new { c.x, group = (rect.maxZ - c.z) / 3 })
                 .Select(g => g.First())
                 .ToList();
 
@@ -1494,11 +1493,12 @@ namespace LivingEnemySettlements
                 true
             );
 
-            // Same z/2 grouping as the prison, but each group keeps its cell with the highest z.
-            // For a pair at z 40 and 41, the bed starts at 41.
+            // The pairs sit in template rows 1 and 2, 5 and 6, so grouping by x and (row - 1) / 2
+            // merges each pair whatever the parity of z. Each group keeps its cell with the
+            // highest z: for a pair at z 40 and 41, the bed starts at 41.
             List<IntVec3> uniqueBedStarts =
             bedCells
-                .GroupBy(c => new { c.x, group = c.z / 2 })
+                .GroupBy(c => new { c.x, group = (rect.maxZ - c.z - 1) / 2 })
                 .Select(g => g.OrderByDescending(c => c.z).First())
                 .ToList();
 
@@ -3689,11 +3689,12 @@ namespace LivingEnemySettlements
                 ref hayLeft
             );
 
-            // Herds are spread over interior cells of the whole pen rect.
+            // Herds are spread over interior cells of the pen below the feed room: the rect given
+            // ends at maxZ - 6, the room's lowest row, and its interior stops at maxZ - 8.
             SpawnTribalHerds(
                 map,
                 faction,
-                rect
+                new CellRect(rect.minX, rect.minZ, rect.Width, rect.Height - 6)
             );
         }
 
@@ -4283,8 +4284,8 @@ namespace LivingEnemySettlements
                 tech
             );
 
-            // Four 5 by 5 corner nests. Those on the max sides start at maxX - 5 or maxZ - 5 and
-            // are mirrored on that axis.
+            // Four 5 by 5 corner nests. Those on the max sides start at maxX - 4 or maxZ - 4, so
+            // they end on the edge as the min-side ones start on it, and are mirrored on that axis.
             BuildSandbagCorner(
                 map,
                 faction,
@@ -4297,7 +4298,7 @@ namespace LivingEnemySettlements
             BuildSandbagCorner(
                 map,
                 faction,
-                perimeter.maxX - 5,
+                perimeter.maxX - 4,
                 perimeter.minZ,
                 true,
                 false
@@ -4307,7 +4308,7 @@ namespace LivingEnemySettlements
                 map,
                 faction,
                 perimeter.minX,
-                perimeter.maxZ - 5,
+                perimeter.maxZ - 4,
                 false,
                 true
             );
@@ -4315,8 +4316,8 @@ namespace LivingEnemySettlements
             BuildSandbagCorner(
                 map,
                 faction,
-                perimeter.maxX - 5,
-                perimeter.maxZ - 5,
+                perimeter.maxX - 4,
+                perimeter.maxZ - 4,
                 true,
                 true
             );
@@ -4448,11 +4449,11 @@ namespace LivingEnemySettlements
                 )
             );
 
-            // For the unmirrored pocket, minX + 1 and minZ + 1 fall on column 1 of the template's
-            // third row, a V cell inside the nest.
+            // minZ + 1 is the template's third row, and column 1 is a V cell inside the nest; the
+            // mirrored pocket reads column 1 at minX + 3.
             IntVec3 ammoCell =
                 new IntVec3(
-                    minX + 1,
+                    mirror ? minX + 3 : minX + 1,
                     0,
                     minZ + 1
                 );
@@ -4714,18 +4715,21 @@ namespace LivingEnemySettlements
             );
 
             // minX + 11 and minX + 17 are center - 4 and center + 2, and minZ + 15 is maxZ + 2. In
-            // the template's fourth row those columns are V cells on either side of the lane.
-            LES_BuildingUtility.PlaceAutocannonTurretStrict(
+            // the template's fourth row those columns are V cells on either side of the lane. Like
+            // template autocannons, each is recorded for the conduit grid only when it is placed.
+            if (LES_BuildingUtility.PlaceAutocannonTurretStrict(
                 map,
                 faction,
                 new IntVec3(minX + 11, 0, minZ + 15)
-            );
+            ))
+                modernTurretCells.Add(new IntVec3(minX + 11, 0, minZ + 15));
 
-            LES_BuildingUtility.PlaceAutocannonTurretStrict(
+            if (LES_BuildingUtility.PlaceAutocannonTurretStrict(
                 map,
                 faction,
                 new IntVec3(minX + 17, 0, minZ + 15)
-            );
+            ))
+                modernTurretCells.Add(new IntVec3(minX + 17, 0, minZ + 15));
         }
 
         /// <summary>
@@ -4801,16 +4805,15 @@ namespace LivingEnemySettlements
                 x += spacing
             )
             {
-                // North and south posts are centered one row past maxZ and three rows below minZ.
-                // West and east posts are centered three columns left of minX and one column right
-                // of maxX.
+                // Every post is centered three cells outside its side, so its sandbags stay one
+                // cell clear of the outer wall line.
                 BuildOuterMiniTurretPostNorth(
                     map,
                     faction,
                     new IntVec3(
                         x,
                         0,
-                        perimeter.maxZ + 1
+                        perimeter.maxZ + 3
                     )
                 );
 
@@ -4845,7 +4848,7 @@ namespace LivingEnemySettlements
                     map,
                     faction,
                     new IntVec3(
-                        perimeter.maxX + 1,
+                        perimeter.maxX + 3,
                         0,
                         z
                     )
