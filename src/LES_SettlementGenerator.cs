@@ -417,12 +417,12 @@ namespace LivingEnemySettlements
             // changing that size as well.
             string[] template =
             {
-                ("M M M M M M M M M"),
-                ("M V Cg V V V V DB M"),
-                ("M T Cg V V V V V M"),
-                ("M V V V V V V V M"),
-                ("M Art V V V L V V M"),
-                ("M M M M P M M M M")
+                "M M M M M M M M M",
+                "M V Cg V V V V DB M",
+                "M T Cg V V V V V M",
+                "M V V V V V V V M",
+                "M Art V V V L V V M",
+                "M M M M P M M M M"
             };
 
             // Walls come from NormalStuffForTech, while furniture uses its own tech-based stuff.
@@ -578,12 +578,12 @@ namespace LivingEnemySettlements
             // cells sit in row 2 under the T cell's row.
             string[] template =
             {
-                ("M M M M M M M M"),
-                ("M L V T V V L M"),
-                ("M V V C C V V M"),
-                ("M L V V V V L M"),
-                ("M V V V X V V M"),
-                ("M M M P M M M M")
+                "M M M M M M M M",
+                "M L V T V V L M",
+                "M V V C C V V M",
+                "M L V V V V L M",
+                "M V V V X V V M",
+                "M M M P M M M M"
             };
 
             ThingDef stuff =
@@ -706,17 +706,17 @@ namespace LivingEnemySettlements
             // T. One more V sits in front of the single door, giving up to 49 loot cells.
             string[] template =
             {
-                ("M M M M M M M M M M M"),
-                ("M M M M M M M M M M M"),
-                ("M M V V V V V V V M M"),
-                ("M M V V V V V V V M M"),
-                ("M M V V V V V V V M M"),
-                ("M M V V V V V V V M M"),
-                ("M M V V V V V V V M M"),
-                ("M M V V V V V V V M M"),
-                ("M M T V V V V V V M M"),
-                ("M M M M M V M M M M M"),
-                ("M M M M M P M M M M M")
+                "M M M M M M M M M M M",
+                "M M M M M M M M M M M",
+                "M M V V V V V V V M M",
+                "M M V V V V V V V M M",
+                "M M V V V V V V V M M",
+                "M M V V V V V V V M M",
+                "M M V V V V V V V M M",
+                "M M V V V V V V V M M",
+                "M M T V V V V V V M M",
+                "M M M M M V M M M M M",
+                "M M M M M P M M M M M"
             };
 
             // Uses the sensitive wall stuff, shared with the prison.
@@ -875,16 +875,16 @@ namespace LivingEnemySettlements
             // inside is V except the one T cell.
             string[] template =
             {
-                ("M M M M M M M M M M M M M"),
-                ("M R R R R V T V V V V V M"),
-                ("M V V V V V V V V V V V M"),
-                ("M V V V V V V V V V V V M"),
-                ("M V V V V V V V V V V V M"),
-                ("M V V V V V V V V V V V M"),
-                ("M V V V V V V V V V V V M"),
-                ("M V V V V V V V V V V V M"),
-                ("M R R R R V V V V V V V M"),
-                ("M M M M M M P M M M M M M")
+                "M M M M M M M M M M M M M",
+                "M R R R R V T V V V V V M",
+                "M V V V V V V V V V V V M",
+                "M V V V V V V V V V V V M",
+                "M V V V V V V V V V V V M",
+                "M V V V V V V V V V V V M",
+                "M V V V V V V V V V V V M",
+                "M V V V V V V V V V V V M",
+                "M R R R R V V V V V V V M",
+                "M M M M M M P M M M M M M"
             };
 
             // Walls use the low-tech sensitive stuff and shelves use wood, whatever tech level is
@@ -980,16 +980,16 @@ namespace LivingEnemySettlements
             // and the dividing wall's door sits in row 7.
             string[] template =
             {
-                ("M M M M M M M M M M M M M M M M M M"),
-                ("M R R R R V T V V V V V M D D D D M"),
-                ("M V V V V V V V V V V V M D D D D M"),
-                ("M V V V V V V V V V V V M D D D D M"),
-                ("M V V V V V V V V V V V M D D D D M"),
-                ("M V V V V V V V V V V V M D D D D M"),
-                ("M V V V V V V V V V V V M D D D D M"),
-                ("M V V V V V V V V V V V P D D D D M"),
-                ("M R R R R V V V V V V V M D D D D M"),
-                ("M M M M M M P M M M M M M M M M M M")
+                "M M M M M M M M M M M M M M M M M M",
+                "M R R R R V T V V V V V M D D D D M",
+                "M V V V V V V V V V V V M D D D D M",
+                "M V V V V V V V V V V V M D D D D M",
+                "M V V V V V V V V V V V M D D D D M",
+                "M V V V V V V V V V V V M D D D D M",
+                "M V V V V V V V V V V V M D D D D M",
+                "M V V V V V V V V V V V P D D D D M",
+                "M R R R R V V V V V V V M D D D D M",
+                "M M M M M M P M M M M M M M M M M M"
             };
 
             ThingDef stuff =
@@ -1228,23 +1228,23 @@ namespace LivingEnemySettlements
             // 1 and 11 in eight rows.
             string[] template =
             {
-                ("M M M M M M M M M M M M M"),
-                ("M X V X V X V X V X V X M"),
-                ("M X V X V X V X V X V X M"),
-                ("M M M M M M P M M M M M M"),
+                "M M M M M M M M M M M M M",
+                "M X V X V X V X V X V X M",
+                "M X V X V X V X V X V X M",
+                "M M M M M M P M M M M M M",
 
-                ("M L V X M V V V M X V L M"),
-                ("M L V V P V V V P V V L M"),
-                ("M M M M M V V V M M M M M"),
-                ("M L V X M V V V M X V L M"),
-                ("M L V V P V V V P V V L M"),
-                ("M M M M M V V V M M M M M"),
-                ("M L V X M V V V M X V L M"),
-                ("M L V V P V V V P V V L M"),
-                ("M M M M M V V V M M M M M"),
-                ("M L V X M V V V M X V L M"),
-                ("M L V V P V V V P V V L M"),
-                ("M M M M M M P M M M M M M")
+                "M L V X M V V V M X V L M",
+                "M L V V P V V V P V V L M",
+                "M M M M M V V V M M M M M",
+                "M L V X M V V V M X V L M",
+                "M L V V P V V V P V V L M",
+                "M M M M M V V V M M M M M",
+                "M L V X M V V V M X V L M",
+                "M L V V P V V V P V V L M",
+                "M M M M M V V V M M M M M",
+                "M L V X M V V V M X V L M",
+                "M L V V P V V V P V V L M",
+                "M M M M M M P M M M M M M"
             };
 
             ThingDef stuff =
@@ -1397,15 +1397,15 @@ namespace LivingEnemySettlements
             // gives 9 storage cells.
             string[] template =
             {
-                ("M M M M M M M M M M M M M M M"),
-                ("M L V V L V V L V V M Pharma Pharma Pharma M"),
-                ("M L TC V L TC V L TC V M Pharma Pharma Pharma M"),
-                ("M V V V I V V V V V M Pharma Pharma Pharma M"),
-                ("M V V V V V V V V V M P M M M"),
-                ("M L V V L V V L V V V V V V M"),
-                ("M L TC V L TC V L TC V V V Rech V M"),
-                ("M V V V V V V V V V V V V V M"),
-                ("M M M M M M M M M M P M M M M")
+                "M M M M M M M M M M M M M M M",
+                "M L V V L V V L V V M Pharma Pharma Pharma M",
+                "M L TC V L TC V L TC V M Pharma Pharma Pharma M",
+                "M V V V I V V V V V M Pharma Pharma Pharma M",
+                "M V V V V V V V V V M P M M M",
+                "M L V V L V V L V V V V V V M",
+                "M L TC V L TC V L TC V V V Rech V M",
+                "M V V V V V V V V V V V V V M",
+                "M M M M M M M M M M P M M M M"
             };
 
             ThingDef stuff =
@@ -1835,36 +1835,36 @@ namespace LivingEnemySettlements
             {
                 template = new string[]
                 {
-                    ("M M M M M M M M M M M M M M M M M"),
-                    ("M S S S S S S S S S S S S S S S M"),
-                    ("M S S S S S S S S S S S S S S S M"),
-                    ("M S S S S S S S S S S S S S S S M"),
-                    ("M M M M M M M M M M M P M M M M M"),
-                    ("M V D T T G V D T T G V V V V V M"),
-                    ("M TVD D T T G V D T T G V V V V V M"),
-                    ("M V D T T G V D T T G V V B V V M"),
-                    ("M V D T T G V D T T G V V V V V M"),
-                    ("M V V V V V V V V V V V V V V V M"),
-                    ("M H V V V V V V V V V V D Ech G V M"),
-                    ("M M M M M M M M P M M M M M M M M")
+                    "M M M M M M M M M M M M M M M M M",
+                    "M S S S S S S S S S S S S S S S M",
+                    "M S S S S S S S S S S S S S S S M",
+                    "M S S S S S S S S S S S S S S S M",
+                    "M M M M M M M M M M M P M M M M M",
+                    "M V D T T G V D T T G V V V V V M",
+                    "M TVD D T T G V D T T G V V V V V M",
+                    "M V D T T G V D T T G V V B V V M",
+                    "M V D T T G V D T T G V V V V V M",
+                    "M V V V V V V V V V V V V V V V M",
+                    "M H V V V V V V V V V V D Ech G V M",
+                    "M M M M M M M M P M M M M M M M M"
                 };
             }
             else
             {
                 template = new string[]
                 {
-                    ("M M M C C C M M M M M M M M M M M"),
-                    ("M S S S S S S S S S S S S S S S M"),
-                    ("M S S S S S S S S S S S S S S S M"),
-                    ("M S S S S S S S S S S S S S S S M"),
-                    ("M M M M M M M M M M M P M M M M M"),
-                    ("M V D T T G V D T T G V V V V V M"),
-                    ("M TVD D T T G V D T T G V V V V V M"),
-                    ("M V D T T G V D T T G V V B V V M"),
-                    ("M V D T T G V D T T G V V V V V M"),
-                    ("M V V V V V V V V V V V V V V V M"),
-                    ("M H V V V V V V V V V V D Ech G V M"),
-                    ("M M M M M M M M P M M M M M M M M")
+                    "M M M C C C M M M M M M M M M M M",
+                    "M S S S S S S S S S S S S S S S M",
+                    "M S S S S S S S S S S S S S S S M",
+                    "M S S S S S S S S S S S S S S S M",
+                    "M M M M M M M M M M M P M M M M M",
+                    "M V D T T G V D T T G V V V V V M",
+                    "M TVD D T T G V D T T G V V V V V M",
+                    "M V D T T G V D T T G V V B V V M",
+                    "M V D T T G V D T T G V V V V V M",
+                    "M V V V V V V V V V V V V V V V M",
+                    "M H V V V V V V V V V V D Ech G V M",
+                    "M M M M M M M M P M M M M M M M M"
                 };
             }
 
@@ -2264,16 +2264,16 @@ namespace LivingEnemySettlements
             // each appear once.
             string[] template =
             {
-                ("M M M M M M M M M M M M M M"),
-                ("M S S S S S S S S V V V V M"),
-                ("M S S S S S S S S V V D V M"),
-                ("M S S S S S S S S V V V V M"),
-                ("M S S S S S S S S V V C V M"),
-                ("M S S S S S S S S V V V V M"),
-                ("M V V V V V V V V V V B V M"),
-                ("M V V R V V V V V V V V V M"),
-                ("M V V V V V V V V V V A V M"),
-                ("M M M M M M M M P M M M M M")
+                "M M M M M M M M M M M M M M",
+                "M S S S S S S S S V V V V M",
+                "M S S S S S S S S V V D V M",
+                "M S S S S S S S S V V V V M",
+                "M S S S S S S S S V V C V M",
+                "M S S S S S S S S V V V V M",
+                "M V V V V V V V V V V B V M",
+                "M V V R V V V V V V V V V M",
+                "M V V V V V V V V V V A V M",
+                "M M M M M M M M P M M M M M"
             };
 
             ThingDef stuff =
@@ -2613,14 +2613,14 @@ namespace LivingEnemySettlements
             // hold four rows of four graves each, 16 G cells, with plain rows between them.
             string[] template =
             {
-                ("M M M M M M M V V V G G V G G V"),
-                ("M V V V V V M V V V V V V V V V"),
-                ("M V V GDS V V M V V V G G V G G V"),
-                ("M V V V V V M V V V V V V V V V"),
-                ("M V V V V V M V V V G G V G G V"),
-                ("M V V V V V M V V V V V V V V V"),
-                ("M B V V V B M V V V G G V G G V"),
-                ("M M M P M M M V V V V V V V V V")
+                "M M M M M M M V V V G G V G G V",
+                "M V V V V V M V V V V V V V V V",
+                "M V V GDS V V M V V V G G V G G V",
+                "M V V V V V M V V V V V V V V V",
+                "M V V V V V M V V V G G V G G V",
+                "M V V V V V M V V V V V V V V V",
+                "M B V V V B M V V V G G V G G V",
+                "M M M P M M M V V V V V V V V V"
             };
 
             ThingDef stuff =
@@ -2743,13 +2743,13 @@ namespace LivingEnemySettlements
         {
             string[] template =
             {
-                ("V V T V T V T V T V V"),
-                ("V V R V R V R V R V V"),
-                ("V V V V V V V V V V V"),
-                ("V V V V L V V V V V V"),
-                ("V V V V V V V V V V V"),
-                ("V V R V R V R V R V V"),
-                ("V V T V T V T V T V V")
+                "V V T V T V T V T V V",
+                "V V R V R V R V R V V",
+                "V V V V V V V V V V V",
+                "V V V V L V V V V V V",
+                "V V V V V V V V V V V",
+                "V V R V R V R V R V V",
+                "V V T V T V T V T V V"
             };
 
             TerrainDef floor =
@@ -2912,13 +2912,13 @@ namespace LivingEnemySettlements
             // G appears six times and B seven times. Row 4 holds a run of six batteries.
             string[] template =
             {
-                ("M M M M M M P M M M M M"),
-                ("M V G V G B V V G V G M"),
-                ("M V V V V V V V V V V M"),
-                ("M V V V V V V V V V V M"),
-                ("M B B B B B B V G V G M"),
-                ("M V V V V V V V V V V M"),
-                ("M M M M M M M M M M M M")
+                "M M M M M M P M M M M M",
+                "M V G V G B V V G V G M",
+                "M V V V V V V V V V V M",
+                "M V V V V V V V V V V M",
+                "M B B B B B B V G V G M",
+                "M V V V V V V V V V V M",
+                "M M M M M M M M M M M M"
             };
 
             ThingDef stuff =
@@ -3131,14 +3131,14 @@ namespace LivingEnemySettlements
             // plain concrete, and A marks each bay's parking cell.
             string[] template =
             {
-                ("V V V V V V V V V V V V V V V"),
-                ("V R R R R R V R R R R R V V V"),
-                ("V R B B B R V R B B B R V V V"),
-                ("V R B B B R V R B B B R V V V"),
-                ("V R B A B R V R B A B R V V V"),
-                ("V R B B B R V R B B B R V V V"),
-                ("V R R R R R V R R R R R V V V"),
-                ("V V V V V V V V V V V V V V V")
+                "V V V V V V V V V V V V V V V",
+                "V R R R R R V R R R R R V V V",
+                "V R B B B R V R B B B R V V V",
+                "V R B B B R V R B B B R V V V",
+                "V R B A B R V R B A B R V V V",
+                "V R B B B R V R B B B R V V V",
+                "V R R R R R V R R R R R V V V",
+                "V V V V V V V V V V V V V V V"
             };
 
             TerrainDef baseFloor =
@@ -3274,17 +3274,17 @@ namespace LivingEnemySettlements
             // columns 4 and 6 joined by a bar in row 5.
             string[] template =
             {
-                ("V V V V V V V V V V V"),
-                ("V C C C C C C C C C V"),
-                ("V C V V H V H V V C V"),
-                ("V C V V H V H V V C V"),
-                ("V C V V H V H V V C V"),
-                ("V C H H H H H H H C V"),
-                ("V C V V H V H V V C V"),
-                ("V C V V H V H V V C V"),
-                ("V C V V H V H V V C V"),
-                ("V C C C C C C C C C V"),
-                ("V V V V V V V V V V V")
+                "V V V V V V V V V V V",
+                "V C C C C C C C C C V",
+                "V C V V H V H V V C V",
+                "V C V V H V H V V C V",
+                "V C V V H V H V V C V",
+                "V C H H H H H H H C V",
+                "V C V V H V H V V C V",
+                "V C V V H V H V V C V",
+                "V C V V H V H V V C V",
+                "V C C C C C C C C C V",
+                "V V V V V V V V V V V"
             };
 
             TerrainDef baseFloor =
@@ -3964,14 +3964,14 @@ namespace LivingEnemySettlements
             // center - 1 to center + 1.
             string[] template =
             {
-                ("V V V C C C V V V"),
-                ("V M M C C C M M V"),
-                ("V M V C C C V M V"),
-                ("M M V C C C V M M"),
-                ("M M V C C C V M M"),
-                ("V M V C C C V M V"),
-                ("V M M C C C M M V"),
-                ("V V V C C C V V V")
+                "V V V C C C V V V",
+                "V M M C C C M M V",
+                "V M V C C C V M V",
+                "M M V C C C V M M",
+                "M M V C C C V M M",
+                "V M V C C C V M V",
+                "V M M C C C M M V",
+                "V V V C C C V V V"
             };
 
             // minX = center - 4 centers the 9-wide template on the perimeter, and minZ = maxZ - 6
@@ -4012,12 +4012,12 @@ namespace LivingEnemySettlements
         {
             string[] template =
             {
-                ("V V V V V V"),
-                ("V M M M V V"),
-                ("V M M M V V"),
-                ("V M M M V V"),
-                ("V V V V V V"),
-                ("V V V V V V")
+                "V V V V V V",
+                "V M M M V V",
+                "V M M M V V",
+                "V M M M V V",
+                "V V V V V V",
+                "V V V V V V"
             };
 
             PlaceDefenseTemplate(
@@ -4108,16 +4108,16 @@ namespace LivingEnemySettlements
         {
             string[] template =
             {
-                ("V V V V V V V V V V C C V V V V V V V V"),
-                ("V V V V V M M M M M P P M M M M M V V V"),
-                ("V V V V V M V V M V C C V M V V M V V V"),
-                ("M M M M M M V V B V C C V B V V M M M M"),
-                ("M M M M M M V V M V C C V M V V M M M M"),
-                ("M M M M M M V V B V C C V B V V M M M M"),
-                ("V V V V V M M M M M P P M M M M M V V V"),
-                ("V V V V V V V V V V C C V V V V V V V V"),
-                ("V V V V V V V V V V C C V V V V V V V V"),
-                ("V V V V V V V V V V C C V V V V V V V V")
+                "V V V V V V V V V V C C V V V V V V V V",
+                "V V V V V M M M M M P P M M M M M V V V",
+                "V V V V V M V V M V C C V M V V M V V V",
+                "M M M M M M V V B V C C V B V V M M M M",
+                "M M M M M M V V M V C C V M V V M M M M",
+                "M M M M M M V V B V C C V B V V M M M M",
+                "V V V V V M M M M M P P M M M M M V V V",
+                "V V V V V V V V V V C C V V V V V V V V",
+                "V V V V V V V V V V C C V V V V V V V V",
+                "V V V V V V V V V V C C V V V V V V V V"
             };
 
             // With row 0 at maxZ + 1, the first door row lands on the outer wall line at x center
@@ -4416,10 +4416,10 @@ namespace LivingEnemySettlements
         {
             string[] template =
             {
-                ("S S S S S"),
-                ("S R V T S"),
-                ("S V V S S"),
-                ("S S S S V")
+                "S S S S S",
+                "S R V T S",
+                "S V V S S",
+                "S S S S V"
             };
 
             PlaceDefenseTemplate(
@@ -4481,11 +4481,11 @@ namespace LivingEnemySettlements
         {
             string[] template =
             {
-                ("S S S S S"),
-                ("S T V T S"),
-                ("S V R V S"),
-                ("S T V V S"),
-                ("S S V V S")
+                "S S S S S",
+                "S T V T S",
+                "S V R V S",
+                "S T V V S",
+                "S S V V S"
             };
 
             PlaceDefenseTemplate(
@@ -4679,25 +4679,25 @@ namespace LivingEnemySettlements
 
             string[] template =
             {
-                ("V V V V V V V V V V V V V V C C V V V V V V V V V V V V V V V"),
-                ("V V V V V V V V V V S S S S C C S S S S V V V V V V V V V V V"),
-                ("V V V V V V V V V V S V V M P P M V V S V V V V V V V V V V V"),
-                ("M M M M M M M M M M M V V M C C M V V M M M M M M M M M M M M"),
-                ("M M M M M M M M M M M M M M C C M M M M M M M M M M M M M M M"),
-                ("M M M M M M M M M M M M M M C C M M M M M M M M M M M M M M M"),
-                ("V V V V V V V V M M T S V V C C V V S T M M V V V V V V V V V"),
-                ("V V V V V V V V M M T S V V C C V V S T M M V V V V V V V V V"),
-                ("V V V V V V V V M M M M M V C C V M M M M M V V V V V V V V V"),
-                ("V V V V V V V V M M M M M V C C V M M M M M V V V V V V V V V"),
-                ("V V V V V V V V V V V M M V C C V M M V V V V V V V V V V V V"),
-                ("V V V V V V V V V V V M M S C C S M M V V V V V V V V V V V V"),
-                ("V V V V V V V V V V V M M T C C T M M V V V V V V V V V V V V"),
-                ("V V V V V V V V V V V M M M C C M M M V V V V V V V V V V V V"),
-                ("V V V V V V V V V V V M M M P P M M M V V V V V V V V V V V V"),
-                ("V V V V V V V V V V V V V V C C V V V V V V V V V V V V V V V"),
-                ("V V V V V V V V V V V V V V C C V V V V V V V V V V V V V V V"),
-                ("V V V V V V V V V V V V V V C C V V V V V V V V V V V V V V V"),
-                ("V V V V V V V V V V V V V V C C V V V V V V V V V V V V V V V")
+                "V V V V V V V V V V V V V V C C V V V V V V V V V V V V V V V",
+                "V V V V V V V V V V S S S S C C S S S S V V V V V V V V V V V",
+                "V V V V V V V V V V S V V M P P M V V S V V V V V V V V V V V",
+                "M M M M M M M M M M M V V M C C M V V M M M M M M M M M M M M",
+                "M M M M M M M M M M M M M M C C M M M M M M M M M M M M M M M",
+                "M M M M M M M M M M M M M M C C M M M M M M M M M M M M M M M",
+                "V V V V V V V V M M T S V V C C V V S T M M V V V V V V V V V",
+                "V V V V V V V V M M T S V V C C V V S T M M V V V V V V V V V",
+                "V V V V V V V V M M M M M V C C V M M M M M V V V V V V V V V",
+                "V V V V V V V V M M M M M V C C V M M M M M V V V V V V V V V",
+                "V V V V V V V V V V V M M V C C V M M V V V V V V V V V V V V",
+                "V V V V V V V V V V V M M S C C S M M V V V V V V V V V V V V",
+                "V V V V V V V V V V V M M T C C T M M V V V V V V V V V V V V",
+                "V V V V V V V V V V V M M M C C M M M V V V V V V V V V V V V",
+                "V V V V V V V V V V V M M M P P M M M V V V V V V V V V V V V",
+                "V V V V V V V V V V V V V V C C V V V V V V V V V V V V V V V",
+                "V V V V V V V V V V V V V V C C V V V V V V V V V V V V V V V",
+                "V V V V V V V V V V V V V V C C V V V V V V V V V V V V V V V",
+                "V V V V V V V V V V V V V V C C V V V V V V V V V V V V V V V"
             };
 
             PlaceDefenseTemplate(
@@ -4749,23 +4749,23 @@ namespace LivingEnemySettlements
         {
             string[] template =
             {
-                ("V V V V V V V V V V V V V V V V"),
-                ("V V S S S S S S S S S S S V V V"),
-                ("V V S T V V V T B B B T S V V V"),
-                ("M M M M M M B B V V V B S V V V"),
+                "V V V V V V V V V V V V V V V V",
+                "V V S S S S S S S S S S S V V V",
+                "V V S T V V V T B B B T S V V V",
+                "M M M M M M B B V V V B S V V V",
 
-                ("M M M M M M M M V A V B S V V V"),
-                ("M M M M M M M M V V V B S V V V"),
+                "M M M M M M M M V A V B S V V V",
+                "M M M M M M M M V V V B S V V V",
 
-                ("V V V V M M M M M M B T S V M V"),
-                ("V V V V V M M M M M B V S V M V"),
-                ("V V V V V V M M M M M V S V M V"),
-                ("V V V V V V V M M M M V S V M V"),
+                "V V V V M M M M M M B T S V M V",
+                "V V V V V M M M M M B V S V M V",
+                "V V V V V V M M M M M V S V M V",
+                "V V V V V V V M M M M V S V M V",
 
-                ("V V V V V V V V M M M T S V M V"),
-                ("V V V V V V V V M M M S S V M V"),
-                ("V V V V V V V V M M M V V V M V"),
-                ("V V V V V V V V M M M V V V M V")
+                "V V V V V V V V M M M T S V M V",
+                "V V V V V V V V M M M S S V M V",
+                "V V V V V V V V M M M V V V M V",
+                "V V V V V V V V M M M V V V M V"
             };
 
             // TechLevel.Spacer is passed regardless of the faction's own level.
