@@ -1327,11 +1327,11 @@ namespace LivingEnemySettlements
             {
                 // Two spaces in a row produce an empty symbol that still takes a column, which
                 // shifts later symbols right.
-                string[] cells=template[row].Split(' ');
+                string[] symbols=template[row].Split(' ');
 
-                for(int col=0;col<cells.Length;col++)
+                for(int col=0;col<symbols.Length;col++)
                 {
-                    string symbol=cells[col];
+                    string symbol=symbols[col];
                     // Rows count downward from maxZ; rows beyond the rect's height land below minZ
                     // and are dropped only when they fall off the map.
                     IntVec3 cell=new IntVec3(rect.minX+col,0,rect.maxZ-row);
@@ -1355,11 +1355,11 @@ namespace LivingEnemySettlements
             {
                 // Runs after the whole first pass, so custom actions find every wall and door
                 // already spawned.
-                string[] cells=template[row].Split(' ');
+                string[] symbols=template[row].Split(' ');
 
-                for(int col=0;col<cells.Length;col++)
+                for(int col=0;col<symbols.Length;col++)
                 {
-                    string symbol=cells[col];
+                    string symbol=symbols[col];
                     IntVec3 cell=new IntVec3(rect.minX+col,0,rect.maxZ-row);
 
                     if(!cell.InBounds(map))

@@ -2667,12 +2667,12 @@ namespace LivingEnemySettlements
                         {
                             // Falls back to a torch lamp when no Brazier def exists. Both B cells
                             // sit at the ends of the shrine's last inner row.
-                            ThingDef braziers =
+                            ThingDef brazierDef =
                                 LES_BuildingUtility.GetThingDef("Brazier")
                                 ?? LES_BuildingUtility.GetThingDef("TorchLamp");
 
                             LES_BuildingUtility.SpawnBuilding(
-                                braziers,
+                                brazierDef,
                                 map,
                                 faction,
                                 cell,
@@ -3164,13 +3164,13 @@ namespace LivingEnemySettlements
                 string rowText =
                     template[zIndex];
 
-                string[] cells =
+                string[] symbols =
                     rowText.Split(' ');
 
-                for (int xIndex = 0; xIndex < cells.Length; xIndex++)
+                for (int xIndex = 0; xIndex < symbols.Length; xIndex++)
                 {
-                    string cell =
-                        cells[xIndex];
+                    string symbol =
+                        symbols[xIndex];
 
                     // Row zIndex maps to z = maxZ - zIndex, so the first string is the top row.
                     // With maxZ 50, the last of the eight rows lands on z 43.
@@ -3186,7 +3186,7 @@ namespace LivingEnemySettlements
                     if (!cellPos.InBounds(map))
                         continue;
 
-                    if (cell == "R")
+                    if (symbol == "R")
                     {
                         LES_BuildingUtility.SetTerrain(
                             map,
@@ -3194,7 +3194,7 @@ namespace LivingEnemySettlements
                             parkingMarkFloor
                         );
                     }
-                    else if (cell == "B")
+                    else if (symbol == "B")
                     {
                         LES_BuildingUtility.SetTerrain(
                             map,
@@ -3202,7 +3202,7 @@ namespace LivingEnemySettlements
                             baseFloor
                         );
                     }
-                    else if (cell == "A")
+                    else if (symbol == "A")
                     {
                         LES_BuildingUtility.SetTerrain(
                             map,
@@ -3304,13 +3304,13 @@ namespace LivingEnemySettlements
                 string rowText =
                     template[zIndex];
 
-                string[] cells =
+                string[] symbols =
                     rowText.Split(' ');
 
-                for (int xIndex = 0; xIndex < cells.Length; xIndex++)
+                for (int xIndex = 0; xIndex < symbols.Length; xIndex++)
                 {
-                    string cell =
-                        cells[xIndex];
+                    string symbol =
+                        symbols[xIndex];
 
                     IntVec3 cellPos =
                         new IntVec3(
@@ -3323,7 +3323,7 @@ namespace LivingEnemySettlements
                         continue;
 
                     // C and H both get the same mark terrain, and V cells keep the concrete.
-                    if (cell == "C" || cell == "H")
+                    if (symbol == "C" || symbol == "H")
                     {
                         LES_BuildingUtility.SetTerrain(
                             map,
@@ -3676,17 +3676,17 @@ namespace LivingEnemySettlements
                 LES_BuildingUtility.GetWoodStuff()
             );
 
-            int hayLeft =
+            int hayCellIndex =
                 0;
 
-            // 20000 to 30000 hay goes into the feed room. hayLeft starts at 0 and is passed by
+            // 20000 to 30000 hay goes into the feed room. hayCellIndex starts at 0 and is passed by
             // reference.
             LES_BuildingUtility.SpawnStackInsideRect(
                 "Hay",
                 Rand.RangeInclusive(20000, 30000),
                 map,
                 feedRoom,
-                ref hayLeft
+                ref hayCellIndex
             );
 
             // Herds are spread over interior cells of the pen below the feed room: the rect given
@@ -3911,11 +3911,11 @@ namespace LivingEnemySettlements
                 // The gap covers x from center - 2 to center + 2 on the maxZ edge.
                 // BuildWoodGateOpening then walls the outer two cells on each side, leaving a
                 // 3-cell lane.
-                bool southGate =
+                bool northGate =
                     cell.z == perimeter.maxZ
                     && Math.Abs(cell.x - perimeter.CenterCell.x) <= 2;
 
-                if (southGate)
+                if (northGate)
                     continue;
 
                 ForceWall(
@@ -4262,12 +4262,12 @@ namespace LivingEnemySettlements
             foreach (IntVec3 cell in perimeter.EdgeCells)
             {
                 // |dx| <= 3 leaves x from center - 3 to center + 3 open on the minZ edge, 7 cells.
-                bool northGate =
+                bool southGate =
                     cell.z == perimeter.minZ
                     && Math.Abs(cell.x - perimeter.CenterCell.x)
                         <= 3;
 
-                if (northGate)
+                if (southGate)
                     continue;
 
                 LES_BuildingUtility.PlaceSandbag(
@@ -4358,7 +4358,7 @@ namespace LivingEnemySettlements
             int centerX =
                 perimeter.CenterCell.x;
 
-            int northZ =
+            int southZ =
                 perimeter.minZ;
 
             TerrainDef gatePath =
@@ -4376,7 +4376,7 @@ namespace LivingEnemySettlements
                         new IntVec3(
                             centerX + x,
                             0,
-                            northZ + z
+                            southZ + z
                         ),
                         gatePath
                     );
@@ -4389,7 +4389,7 @@ namespace LivingEnemySettlements
                 map,
                 faction,
                 centerX - 8,
-                northZ + 1,
+                southZ + 1,
                 false
             );
 
@@ -4397,7 +4397,7 @@ namespace LivingEnemySettlements
                 map,
                 faction,
                 centerX + 4,
-                northZ + 1,
+                southZ + 1,
                 true
             );
         }
@@ -5242,12 +5242,12 @@ namespace LivingEnemySettlements
                 );
             }
 
-            int vertSpacing =
+            int latticeSpacing =
                 8;
 
             // Lattice columns start at leftX and step by 8. For leftX 12 and rightX 40 they fall
             // at 12, 20, 28 and 36, with 40 already on the loop.
-            for (int x = leftX; x <= rightX; x += vertSpacing)
+            for (int x = leftX; x <= rightX; x += latticeSpacing)
             {
                 for (int z = bottomZ; z <= topZ; z++)
                 {
@@ -5260,7 +5260,7 @@ namespace LivingEnemySettlements
             }
 
             // Lattice rows use the same 8-cell step upward from bottomZ.
-            for (int z = bottomZ; z <= topZ; z += vertSpacing)
+            for (int z = bottomZ; z <= topZ; z += latticeSpacing)
             {
                 for (int x = leftX; x <= rightX; x++)
                 {
@@ -5594,7 +5594,7 @@ namespace LivingEnemySettlements
                         ? height - 1 - zIndex
                         : zIndex;
 
-                    string cell =
+                    string symbol =
                         template[sourceZ].Split(' ')[sourceX];
 
                     // Row zIndex goes to z = minZ + height - 1 - zIndex, so the first string is
@@ -5612,7 +5612,7 @@ namespace LivingEnemySettlements
 
                     // The general floor goes down first, so C and H can replace it on their own
                     // cells.
-                    if (floor != null && cell != "V")
+                    if (floor != null && symbol != "V")
                     {
                         LES_BuildingUtility.SetTerrain(
                             map,
@@ -5620,12 +5620,12 @@ namespace LivingEnemySettlements
                             floor
                         );
                     }
-                    if (cell == "V")
+                    if (symbol == "V")
                     {
                         continue;
                     }
 
-                    else if (cell == "C")
+                    else if (symbol == "C")
                     {
                         // C is limestone flagstone and H is paved floor, whatever floor was passed
                         // in.
@@ -5635,7 +5635,7 @@ namespace LivingEnemySettlements
                             LES_BuildingUtility.GetLimestoneFlagstone()
                         );
                     }
-                    else if (cell == "H")
+                    else if (symbol == "H")
                     {
                         LES_BuildingUtility.SetTerrain(
                             map,
@@ -5643,7 +5643,7 @@ namespace LivingEnemySettlements
                             LES_BuildingUtility.GetPavedFloor()
                         );
                     }
-                    else if (cell == "M")
+                    else if (symbol == "M")
                     {
                         // M builds a wall of wallStuff, or of steel when wallStuff is null.
                         LES_BuildingUtility.SpawnBuilding(
@@ -5656,7 +5656,7 @@ namespace LivingEnemySettlements
                             true
                         );
                     }
-                    else if (cell == "P")
+                    else if (symbol == "P")
                     {
                         // P is a door whose stuff falls back from doorStuff to wallStuff to steel.
                         LES_BuildingUtility.SpawnBuilding(
@@ -5671,7 +5671,7 @@ namespace LivingEnemySettlements
                             true
                         );
                     }
-                    else if (cell == "S")
+                    else if (symbol == "S")
                     {
                         LES_BuildingUtility.PlaceSandbag(
                             map,
@@ -5679,7 +5679,7 @@ namespace LivingEnemySettlements
                             cellPos
                         );
                     }
-                    else if (cell == "B")
+                    else if (symbol == "B")
                     {
                         // B is a steel barricade regardless of the stuff arguments.
                         LES_BuildingUtility.PlaceBarricadeSteel(
@@ -5688,7 +5688,7 @@ namespace LivingEnemySettlements
                             cellPos
                         );
                     }
-                    else if (cell == "T")
+                    else if (symbol == "T")
                     {
                         LES_BuildingUtility.PlaceMiniTurret(
                             map,
@@ -5699,7 +5699,7 @@ namespace LivingEnemySettlements
                         // Mini turret cells are recorded for the conduit grid.
                         modernTurretCells.Add(cellPos);
                     }
-                    else if (cell == "A")
+                    else if (symbol == "A")
                     {
                         // Autocannon cells are recorded only when placement reports success.
                         bool autocannonPlaced =
@@ -5714,7 +5714,7 @@ namespace LivingEnemySettlements
                             modernTurretCells.Add(cellPos);
                         }
                     }
-                    else if (cell == "R")
+                    else if (symbol == "R")
                     {
                         // R is a steel shelf.
                         LES_BuildingUtility.PlaceThing(

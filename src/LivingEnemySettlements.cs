@@ -366,19 +366,19 @@ namespace LivingEnemySettlements
                     continue;
                 }
 
-                string[] chars = template[row].Split(' ');
-                for (int col = 0; col < chars.Length; col++)
+                string[] tokens = template[row].Split(' ');
+                for (int col = 0; col < tokens.Length; col++)
                 {
                     // Empty tokens from repeated spaces still take up a column because col keeps
                     // advancing, matching how TemplateWidth counts tokens.
-                    if (chars[col].Length == 0)
+                    if (tokens[col].Length == 0)
                     {
                         continue;
                     }
 
                     // Only the first character of a token is compared, so with symbol 'W' a token
                     // such as "Wd" also matches.
-                    if (chars[col][0] != symbol)
+                    if (tokens[col][0] != symbol)
                     {
                         continue;
                     }
@@ -413,10 +413,10 @@ namespace LivingEnemySettlements
                     continue;
                 }
 
-                string[] chars = template[row].Split(' ');
-                for (int col = 0; col < chars.Length; col++)
+                string[] tokens = template[row].Split(' ');
+                for (int col = 0; col < tokens.Length; col++)
                 {
-                    if (chars[col] != symbol)
+                    if (tokens[col] != symbol)
                     {
                         continue;
                     }
@@ -681,7 +681,7 @@ namespace LivingEnemySettlements
         /// </summary>
         private static List<ThingDef> GetFallbackWeaponsForTech(TechLevel tech)
         {
-            string[] animal =
+            string[] lowTech =
             {
                 "Bow_Short",
                 "Bow_Great",
@@ -713,7 +713,7 @@ namespace LivingEnemySettlements
             };
 
             string[] defNames =
-                LES_GenUtility.IsLowTech(tech) ? animal :
+                LES_GenUtility.IsLowTech(tech) ? lowTech :
                 LES_GenUtility.IsIndustrial(tech) ? industrial :
                 spacer;
 
