@@ -3161,11 +3161,8 @@ namespace LivingEnemySettlements
             // terrain changes and no walls or doors are built.
             for (int zIndex = 0; zIndex < template.Length; zIndex++)
             {
-                string rowText =
-                    template[zIndex];
-
                 string[] symbols =
-                    rowText.Split(' ');
+                    template[zIndex].Split(' ');
 
                 for (int xIndex = 0; xIndex < symbols.Length; xIndex++)
                 {
@@ -3301,11 +3298,8 @@ namespace LivingEnemySettlements
 
             for (int zIndex = 0; zIndex < template.Length; zIndex++)
             {
-                string rowText =
-                    template[zIndex];
-
                 string[] symbols =
-                    rowText.Split(' ');
+                    template[zIndex].Split(' ');
 
                 for (int xIndex = 0; xIndex < symbols.Length; xIndex++)
                 {
@@ -3447,10 +3441,7 @@ namespace LivingEnemySettlements
             bool lowTech
         )
         {
-            int attempts =
-                300;
-
-            for (int attempt = 0; attempt < attempts; attempt++)
+            for (int attempt = 0; attempt < 300; attempt++)
             {
                 IntVec3 fieldCenter =
                     center + new IntVec3(
@@ -3557,10 +3548,7 @@ namespace LivingEnemySettlements
                 if (cell.GetEdifice(map) != null)
                     return false;
 
-                List<Thing> things =
-                    cell.GetThingList(map);
-
-                foreach (Thing thing in things)
+                foreach (Thing thing in cell.GetThingList(map))
                 {
                     if (thing == null || thing.def == null)
                         continue;
@@ -5572,11 +5560,8 @@ namespace LivingEnemySettlements
 
             // Width comes from the first row only, so every row needs at least as many tokens as
             // the first.
-            string[] firstRow =
-                template[0].Split(' ');
-
             int width =
-                firstRow.Length;
+                template[0].Split(' ').Length;
 
             for (int zIndex = 0; zIndex < height; zIndex++)
             {
@@ -5853,7 +5838,7 @@ namespace LivingEnemySettlements
             {
                 Log.Message(
                     "[Living Enemy Settlements] Spawned "
-                    + spawned.ToString()
+                    + spawned
                     + " optional vehicle defenders for "
                     + faction.Name
                     + "."
@@ -6203,7 +6188,7 @@ namespace LivingEnemySettlements
                     "[Living Enemy Settlements] Vehicle defender spawned: "
                     + kind.defName
                     + " at "
-                    + cell.ToString()
+                    + cell
                 );
 
                 return true;
