@@ -4705,19 +4705,25 @@ namespace LivingEnemySettlements
             // minX + 11 and minX + 17 are center - 4 and center + 2, and minZ + 15 is maxZ + 2. In
             // the template's fourth row those columns are V cells on either side of the lane. Like
             // template autocannons, each is recorded for the conduit grid only when it is placed.
-            if (LES_BuildingUtility.PlaceAutocannonTurretStrict(
-                map,
-                faction,
-                new IntVec3(minX + 11, 0, minZ + 15)
-            ))
-                modernTurretCells.Add(new IntVec3(minX + 11, 0, minZ + 15));
+            IntVec3 leftAutocannon =
+                new IntVec3(minX + 11, 0, minZ + 15);
+
+            IntVec3 rightAutocannon =
+                new IntVec3(minX + 17, 0, minZ + 15);
 
             if (LES_BuildingUtility.PlaceAutocannonTurretStrict(
                 map,
                 faction,
-                new IntVec3(minX + 17, 0, minZ + 15)
+                leftAutocannon
             ))
-                modernTurretCells.Add(new IntVec3(minX + 17, 0, minZ + 15));
+                modernTurretCells.Add(leftAutocannon);
+
+            if (LES_BuildingUtility.PlaceAutocannonTurretStrict(
+                map,
+                faction,
+                rightAutocannon
+            ))
+                modernTurretCells.Add(rightAutocannon);
         }
 
         /// <summary>
